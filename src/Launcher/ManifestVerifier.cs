@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace TelriZo.Launcher
+{
+    /// <summary>
+    /// Progress report pairing a message with a Current out of Total count.
+    /// </summary>
+    public sealed class ProgressInfo
+    {
+        public string Message;
+        public int Current;
+        public int Total;
+
+        public ProgressInfo(string message, int current, int total)
+        {
+            Message = message;
+            Current = current;
+            Total = total;
+        }
+    }
+
+    public sealed class ReleaseFile
+    {
+        public string Path;
+        public string Hash;
+        public string Package;
+        public long Size;
+    }
+
+    public sealed class ReleasePackage
+    {
+        public string Name;
+        public string Hash;
+        public long Size;
+    }
+
+    public sealed class Release
+    {
+        public string Version;
+        public string Title;
+        public string Notes;
+        public long Sequence;
+        /// <summary>
+        /// Both lists start empty, never null, so a release with no files or packages can be
+        /// iterated without checks.
+        /// </summary>
+        public List<ReleaseFile> Files = new List<ReleaseFile>();
+        public List<ReleasePackage> Packages = new List<ReleasePackage>();
+    }
+}
