@@ -41,7 +41,7 @@ namespace TelriZo.Launcher {
 
  internal static class GameWindowStartup {
    struct Rect { public int Left, Top, Right, Bottom; }
-   const int Width = 1325, Height = 797;
+   const int Width = TelriZo.Desktop.WindowsGameWindowDefaults.Width, Height = TelriZo.Desktop.WindowsGameWindowDefaults.Height;
    [DllImport("user32.dll")] static extern bool GetClientRect(IntPtr window,out Rect rect);
    [DllImport("user32.dll")] static extern bool GetWindowRect(IntPtr window,out Rect rect);
    [DllImport("user32.dll")] static extern bool IsIconic(IntPtr window);
@@ -50,8 +50,7 @@ namespace TelriZo.Launcher {
    [DllImport("user32.dll")] static extern IntPtr SetThreadDpiAwarenessContext(IntPtr context);
 
    internal static void Start(string exe,string root){
-     // These size arguments must match the Width and Height constants.
-     Process process=Process.Start(new ProcessStartInfo(exe){WorkingDirectory=root,UseShellExecute=false,Arguments="-screen-fullscreen 0 -screen-width 1325 -screen-height 797"});
+     Process process=Process.Start(new ProcessStartInfo(exe){WorkingDirectory=root,UseShellExecute=false,Arguments=TelriZo.Desktop.WindowsGameWindowDefaults.LaunchArguments});
      Task.Run(async ()=>{
        try{
          if(process==null)return;

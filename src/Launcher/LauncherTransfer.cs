@@ -4,6 +4,8 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
+[assembly: System.Reflection.AssemblyFileVersion(TelriZo.Launcher.LauncherVersion.Version)]
+
 namespace TelriZo.Launcher
 {
     /// <summary>

@@ -264,7 +264,7 @@ namespace TelriZo.Launcher
             try
             {
                 SelfUpdate self = new SelfUpdate(AppDomain.CurrentDomain.BaseDirectory, Assets.Text("PublicKey.xml"), new WebTransport(), null);
-                string helper = await self.Prepare(2026092502L, progress, cancel.Token);
+                string helper = await self.Prepare(LauncherVersion.Sequence, progress, cancel.Token);
                 // A non-null result means a helper will replace the launcher. closing is set and
                 // working is cleared first so FormClosing lets this Close through.
                 if (helper != null)

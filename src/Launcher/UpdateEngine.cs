@@ -17,7 +17,7 @@ using System.Xml.Linq;
 namespace TelriZo.Launcher {
 public sealed class UpdateEngine {
     public const string GameExe = "TelriZoTranhHung.exe";
-    public static readonly Uri Channel = new Uri("https://update.example/windows/launcher/");
+    public static readonly Uri Channel = new Uri(System.Configuration.ConfigurationManager.AppSettings["UpdateChannel"] ?? "https://update.example/windows/launcher/");
     private readonly string root, work, publicKey;
     private readonly ITransport transport;
     private readonly Uri channel;
