@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using TelriZo.Launcher;
 
 namespace TelriZo.Launcher.Tests
 {
@@ -55,9 +54,9 @@ namespace TelriZo.Launcher.Tests
             foreach (IGrouping<string, KeyValuePair<string, byte[]>> group in files.GroupBy(f => f.Key.Split('/')[0]))
             {
                 byte[] zip = Zip(group);
-                string name = UpdateEngine.HashBytes(zip) + ".zip";
+                string hash = UpdateEngine.HashBytes(zip), name = hash + ".zip";
                 Files["packages/" + name] = zip;
-                packages.Add(new XElement("Package", new XAttribute("Name", name), new XAttribute("SHA256", UpdateEngine.HashBytes(zip)), new XAttribute("Size", zip.Length)));
+                packages.Add(new XElement("Package", new XAttribute("Name", name), new XAttribute("SHA256", hash), new XAttribute("Size", zip.Length)));
                 foreach (KeyValuePair<string, byte[]> f in group) list.Add(new XElement("File", new XAttribute("Path", f.Key), new XAttribute("SHA256", UpdateEngine.HashBytes(f.Value)), new XAttribute("Package", name), new XAttribute("Size", f.Value.Length)));
             }
             XElement release = new XElement("Release", new XAttribute("Schema", 1), new XAttribute("Sequence", sequence), new XAttribute("Version", "1.0." + sequence), new XElement("Title", "Bản " + sequence), new XElement("Notes", "Ghi chú " + sequence), packages, list);
@@ -69,8 +68,9 @@ namespace TelriZo.Launcher.Tests
         {
             Dictionary<string, byte[]> files = new Dictionary<string, byte[]> { { "Launcher.exe", exe }, { "Launcher.exe.config", config } };
             byte[] zip = Zip(files);
-            Files["bootstrap/packages/" + UpdateEngine.HashBytes(zip) + ".zip"] = zip;
-            XElement release = new XElement("LauncherRelease", new XAttribute("Schema", 1), new XAttribute("Sequence", sequence), new XAttribute("Version", "1.2." + sequence), new XAttribute("PackageSHA256", UpdateEngine.HashBytes(zip)), new XAttribute("PackageSize", zip.Length),
+            string hash = UpdateEngine.HashBytes(zip);
+            Files["bootstrap/packages/" + hash + ".zip"] = zip;
+            XElement release = new XElement("LauncherRelease", new XAttribute("Schema", 1), new XAttribute("Sequence", sequence), new XAttribute("Version", "1.2." + sequence), new XAttribute("PackageSHA256", hash), new XAttribute("PackageSize", zip.Length),
                 files.Select(f => new XElement("File", new XAttribute("Name", f.Key), new XAttribute("SHA256", UpdateEngine.HashBytes(f.Value)), new XAttribute("Size", f.Value.Length))));
             Publish("bootstrap/", "releases/" + sequence + "/self.xml", release);
             return release;
