@@ -80,6 +80,32 @@ namespace TelriZo.Launcher.Tests
             Assert.True(File.Exists(Path.Combine(work, "installed.xml")));
         }
 
+        [Fact]
+        public void MigrateInstallsAReleaseUnlessTheRootLauncherHasAHigherFileVersion()
+        {
+            string release = At("release");
+            Directory.CreateDirectory(release);
+            Action<long> lay = sequence =>
+            {
+                channel.PublishLauncher(sequence, NewExe, NewConfig);
+                File.WriteAllBytes(Path.Combine(release, "Launcher.exe"), NewExe);
+                File.WriteAllBytes(Path.Combine(release, "Launcher.exe.config"), NewConfig);
+                foreach (string name in new[] { "self.xml", "self.xml.sig" }) File.WriteAllBytes(Path.Combine(release, name), channel.Files["bootstrap/releases/" + sequence + "/" + name]);
+            };
+            // The built launcher carries file version 1.2.3; the channel names release N "1.2.N".
+            File.Copy(typeof(SelfUpdate).Assembly.Location, At("Launcher.exe"), true);
+            byte[] built = File.ReadAllBytes(At("Launcher.exe"));
+            lay(2);
+            self.Apply(release, true);
+            Assert.Equal(built, File.ReadAllBytes(At("Launcher.exe")));
+            Assert.Equal(OldConfig, File.ReadAllBytes(At("Launcher.exe.config")));
+
+            lay(4);
+            self.Apply(release, true);
+            Assert.Equal(NewExe, File.ReadAllBytes(At("Launcher.exe")));
+            Assert.Equal(NewConfig, File.ReadAllBytes(At("Launcher.exe.config")));
+        }
+
         [Theory]
         [InlineData("releases/6/release.xml")]
         [InlineData("releases/x/self.xml")]
