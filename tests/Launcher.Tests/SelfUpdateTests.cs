@@ -85,11 +85,11 @@ namespace TelriZo.Launcher.Tests
         {
             string release = At("release");
             Directory.CreateDirectory(release);
+            File.WriteAllBytes(Path.Combine(release, "Launcher.exe"), NewExe);
+            File.WriteAllBytes(Path.Combine(release, "Launcher.exe.config"), NewConfig);
             Action<long> lay = sequence =>
             {
                 channel.PublishLauncher(sequence, NewExe, NewConfig);
-                File.WriteAllBytes(Path.Combine(release, "Launcher.exe"), NewExe);
-                File.WriteAllBytes(Path.Combine(release, "Launcher.exe.config"), NewConfig);
                 foreach (string name in new[] { "self.xml", "self.xml.sig" }) File.WriteAllBytes(Path.Combine(release, name), channel.Files["bootstrap/releases/" + sequence + "/" + name]);
             };
             // The built launcher carries file version 1.2.3; the channel names release N "1.2.N".
