@@ -78,14 +78,14 @@ public sealed class UpdateEngine {
             // A package name must be its own hash plus ".zip", and its size must be between 1 and
             // int.MaxValue. Names must be unique, ignoring case.
             if (!IsHash(p.Hash) || p.Name != p.Hash + ".zip" || p.Size <= 0 || p.Size > int.MaxValue || !names.Add(p.Name)) throw new InvalidDataException("Gói cập nhật không hợp lệ.");
-            r.Packages.Add(p);
+            p.Hash = p.Hash.ToLowerInvariant(); r.Packages.Add(p);
         }
         names.Clear();
         foreach (XElement e in x.Element("Files").Elements("File")) {
             ReleaseFile f = new ReleaseFile { Path = (string)e.Attribute("Path"), Hash = (string)e.Attribute("SHA256"), Package = (string)e.Attribute("Package"), Size = (long)e.Attribute("Size") };
             // Every file must name a package listed above. Paths must be unique, ignoring case.
             if (!Allowed(f.Path) || !IsHash(f.Hash) || f.Size < 0 || !names.Add(f.Path) || !r.Packages.Any(p => p.Name == f.Package)) throw new InvalidDataException("Tệp cập nhật không hợp lệ.");
-            r.Files.Add(f);
+            f.Hash = f.Hash.ToLowerInvariant(); r.Files.Add(f);
         }
         if (!names.Contains(GameExe) || !names.Contains("UnityPlayer.dll") || !names.Contains("TelriZoTranhHung_Data/Managed/Assembly-CSharp.dll")) throw new InvalidDataException("Bản cập nhật thiếu tệp chạy game.");
         return r;

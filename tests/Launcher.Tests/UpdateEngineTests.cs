@@ -47,6 +47,24 @@ namespace TelriZo.Launcher.Tests
         }
 
         [Fact]
+        public async Task UpperCaseHashesInTheManifestInstallAndAreTrustedOnTheNextRun()
+        {
+            Dictionary<string, byte[]> files = Channel.Game("1");
+            string text = channel.PublishGame(1, files).ToString();
+            foreach (string hash in text.Split('"').Where(s => s.Length == 64).Distinct())
+            {
+                text = text.Replace(hash, hash.ToUpperInvariant());
+                if (channel.Files.TryGetValue("packages/" + hash + ".zip", out byte[] zip)) channel.Files["packages/" + hash.ToUpperInvariant() + ".zip"] = zip;
+            }
+            channel.Publish("", "releases/1/release.xml", XElement.Parse(text));
+            await Update();
+            foreach (KeyValuePair<string, byte[]> f in files) Assert.Equal(f.Value, File.ReadAllBytes(At(f.Key)));
+            await Update(true);
+            Assert.Equal(3, channel.Downloads.Count);
+            Assert.True(engine.Ready);
+        }
+
+        [Fact]
         public async Task RepairFindsSameSizeDamageOnlyWhenForced()
         {
             Dictionary<string, byte[]> files = Channel.Game("1");
