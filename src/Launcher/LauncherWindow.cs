@@ -179,7 +179,7 @@ namespace TelriZo.Launcher
                 {
                     status.Text = pending.Message;
                     current.Value = Math.Max(0, Math.Min(100, pending.Current));
-                    overall.Value = Math.Max(0, Math.Min(100, pending.Total));
+                    overall.Value = Math.Max(0, Math.Min(100, pending.Overall));
                     details.Text = "Tiến trình tổng: " + overall.Value + "%";
                     pending = null;
                 }

@@ -8,19 +8,19 @@ using System.Security.Cryptography.X509Certificates;
 namespace TelriZo.Launcher
 {
     /// <summary>
-    /// Progress report pairing a message with a Current out of Total count.
+    /// Progress report: a message, the current step's percent and the overall percent.
     /// </summary>
     public sealed class ProgressInfo
     {
         public string Message;
         public int Current;
-        public int Total;
+        public int Overall;
 
-        public ProgressInfo(string message, int current, int total)
+        public ProgressInfo(string message, int current, int overall)
         {
             Message = message;
             Current = current;
-            Total = total;
+            Overall = overall;
         }
     }
 
