@@ -96,14 +96,14 @@ namespace TelriZo.Launcher
             Button links = Tab("LIÊN KẾT", 779, 207, 182);
             links.Click += delegate
             {
-                notes.Text = "Liên kết Đăng ký, Fanpage và Cộng đồng sẽ được bổ sung sau.\n\nTHIÊN HẠ TRANH HÙNG\nClient Windows • Cửa sổ 1325 × 797";
+                notes.Text = "Liên kết Đăng ký, Fanpage và Cộng đồng sẽ được bổ sung sau.\n\nTHIÊN HẠ TRANH HÙNG\nClient Windows • Cửa sổ " + TelriZo.Desktop.WindowsGameWindowDefaults.Description;
             };
 
             notes.SetBounds(415, 252, 546, 168);
             notes.ForeColor = PanelText;
             notes.BackColor = PanelColor;
             notes.Font = new Font("Segoe UI", 11F);
-            notes.Text = "Chào mừng đến với Thiên Hạ Tranh Hùng.\n\nLauncher tự kiểm tra và cập nhật bản PC trước khi mở game.\n\nGiữ nguyên giao diện game hiện tại, cửa sổ 1325 × 797.";
+            notes.Text = "Chào mừng đến với Thiên Hạ Tranh Hùng.\n\nLauncher tự kiểm tra và cập nhật bản PC trước khi mở game.\n\nGiữ nguyên giao diện game hiện tại, cửa sổ " + TelriZo.Desktop.WindowsGameWindowDefaults.Description + ".";
             Controls.Add(notes);
             status.SetBounds(415, 442, 546, 36);
             status.ForeColor = PanelText;
@@ -155,7 +155,7 @@ namespace TelriZo.Launcher
             version.ForeColor = Color.FromArgb(239, 218, 169);
             version.BackColor = Color.FromArgb(32, 29, 32);
             version.Font = new Font("Segoe UI", 9F);
-            version.Text = "PHIÊN BẢN WINDOWS\nTự động cập nhật • 1325 × 797";
+            version.Text = "PHIÊN BẢN WINDOWS\nTự động cập nhật • " + TelriZo.Desktop.WindowsGameWindowDefaults.Description;
             Controls.Add(version);
 
             // Closing during a run is turned into a cancellation: the first close is refused, and
@@ -279,7 +279,7 @@ namespace TelriZo.Launcher
                 // force is true only from the repair button.
                 Release release = await engine.Update(force, progress, cancel.Token);
                 ShowNews();
-                version.Text = "PHIÊN BẢN WINDOWS · " + release.Version + "\nTự động cập nhật • 1325 × 797";
+                version.Text = "PHIÊN BẢN WINDOWS · " + release.Version + "\nTự động cập nhật • " + TelriZo.Desktop.WindowsGameWindowDefaults.Description;
                 // The play button is enabled only after a successful update; a failed run leaves
                 // it disabled.
                 play.Enabled = true;
