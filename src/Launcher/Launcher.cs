@@ -3,17 +3,12 @@ using System.Diagnostics;
 using System.Net;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Runtime.InteropServices.ComTypes;
 namespace TelriZo.Launcher {
  internal static class Program {
   [STAThread] static int Main(string[] args){

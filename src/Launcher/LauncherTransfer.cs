@@ -1,6 +1,4 @@
 using System;
-using System.Net.Cache;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
