@@ -176,8 +176,7 @@ namespace TelriZo.Launcher
             {
                 try
                 {
-                    DateTime actual = parent.StartTime;
-                    if (actual.ToUniversalTime().Ticks != ticks) return;
+                    if (parent.StartTime.ToUniversalTime().Ticks != ticks) return;
                     if (!String.Equals(parent.MainModule.FileName, canonical, StringComparison.OrdinalIgnoreCase)) throw new IOException("Sai tiến trình Launcher cần cập nhật.");
                 }
                 catch (System.ComponentModel.Win32Exception)
